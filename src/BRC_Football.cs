@@ -89,9 +89,11 @@ public class BRC_Football : BaseUnityPlugin
 
         FootballNet.Init();
         ACNBridge.Init();
+        ACNDebugTracer.Init();
         ACNBridge.OnEvent += OnACNEvent;
         ACNBridge.OnBinary += OnACNBinary;
         SceneManager.sceneLoaded += OnSceneLoaded;
+        gameObject.AddComponent<FootballDebugUI>();
         Logger.LogInfo(string.Format("{0} Loaded", LOG));
     }
 
@@ -182,7 +184,12 @@ public class BRC_Football : BaseUnityPlugin
 
         CreateGoals();
         CreateScoreUI();
+        CreateDebugUI();
         CreateCountdownUI();
+
+        foreach (var tr in FindObjectsOfType<Transform>(true))
+            if (tr.name.Contains("KillZone") && tr.GetComponent<BallKillTrigger>() == null)
+                tr.gameObject.AddComponent<BallKillTrigger>();
 
         Logger.LogInfo(string.Format("{0} Init done. Host={1}", LOG, FootballNet.IsHost));
         ACNBridge.AnnouncePresence();
@@ -594,6 +601,7 @@ public class BRC_Football : BaseUnityPlugin
             {
                 ball.transform.position = respawn.position + Vector3.up * 1.2f;
                 if (ballRb != null) { ballRb.velocity = Vector3.zero; ballRb.angularVelocity = Vector3.zero; }
+                ACNBridge.Broadcast("BRCBallReset", "1");
             }
         }
         catch (Exception e) { Logger.LogError(string.Format("{0} ResetBall error before yield: {1}", LOG, e)); resetting = false; yield break; }
@@ -864,6 +872,31 @@ public class BRC_Football : BaseUnityPlugin
         textRt.sizeDelta = size;
 
         UpdateScoreUI(0, 0);
+    }
+
+    void CreateDebugUI()
+    {
+        // Screen overlay root, background under it and the text under that; Cleanup destroys the
+        // text's grandparent.
+        GameObject debugRoot = new GameObject("DebugUI");
+        Canvas canvas = debugRoot.AddComponent<Canvas>();
+        canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+
+        Vector2 size = new Vector2(260, 200);
+        GameObject bgObj = new GameObject("BG");
+        bgObj.transform.SetParent(debugRoot.transform, false);
+        var bg = bgObj.AddComponent<Image>();
+        bg.color = new Color(0, 0, 0, 0.55f);
+        RectTransform bgRt = bgObj.GetComponent<RectTransform>();
+        bgRt.sizeDelta = size;
+
+        GameObject textObj = new GameObject("Text");
+        textObj.transform.SetParent(bgObj.transform, false);
+        debugText = textObj.AddComponent<TextMeshProUGUI>();
+        debugText.fontSize = 14;
+        debugText.color = Color.white;
+        RectTransform textRt = textObj.GetComponent<RectTransform>();
+        textRt.sizeDelta = size;
     }
 
     void UpdateScoreUI(int red, int blue)

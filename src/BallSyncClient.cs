@@ -57,9 +57,9 @@ public class BallSyncClient : MonoBehaviour
     public void OnBinary(string name, byte[] data)
     {
         if (name != "BRCBallDelta") return;
-        // Deltas apply on top of the newest snapshot. With an empty buffer the base is default, so
-        // omitted fields decode as zero.
-        var baseState = buffer.Count > 0 ? SnapshotToState(PeekLast()) : new BallState();
+        // Deltas apply on top of the newest snapshot. With an empty buffer the base is the body's
+        // own state, so omitted fields keep the ball where it is.
+        var baseState = buffer.Count > 0 ? SnapshotToState(PeekLast()) : new BallState { pos = rb.position, rot = rb.rotation, vel = rb.velocity };
         var serverState = BallNetCodec.DecodeDelta(data, baseState);
         buffer.Enqueue(new Snapshot {
             pos = serverState.pos,
