@@ -81,7 +81,7 @@ public class MatchTests
         Assert.Equal("ResetUI", GameObject.Find("ScoreUI").transform.parent.name);
         Transform countdown = Object.FindObjectsOfType<Transform>(true).Single(t => t.name == "CountdownUI");
         Assert.Equal("Countdown", countdown.parent.name);
-        Assert.False(countdown.gameObject.activeSelf);
+        Assert.Null(GameObject.Find("CountdownUI"));
 
         Assert.Equal("1", Host.Sent("BRCHello").Single());
         Collider edge = GameObject.Find("footballedges_north").GetComponent<Collider>();
