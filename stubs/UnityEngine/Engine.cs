@@ -66,13 +66,13 @@ namespace UnityEngine
         private static void Broadcast(string message)
         {
             foreach (var go in objects.ToArray())
-                if (!go.destroyed && go.activeInHierarchy)
+                if (go.activeInHierarchy)
                     foreach (var c in go.components.ToArray()) Call(c, message, null);
         }
 
         internal static void Call(Component c, string message, object arg)
         {
-            if (c.destroyed || !(c is MonoBehaviour)) return;
+            if (!(c is MonoBehaviour)) return;
             MethodInfo m = c.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             if (m == null) return;
             m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { arg });

@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object
         {
-            return Engine.objects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
+            return Engine.objects.Where(g => includeInactive || g.activeInHierarchy)
                 .SelectMany(g => new Object[] { g }.Concat(g.components)).OfType<T>().ToArray();
         }
     }
@@ -56,7 +56,7 @@ namespace UnityEngine
 
         public static GameObject Find(string name)
         {
-            return Engine.objects.FirstOrDefault(g => !g.destroyed && g.name == name && g.activeInHierarchy);
+            return Engine.objects.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
