@@ -158,7 +158,9 @@ public class BRC_Football : BaseUnityPlugin
         yield return new WaitForSeconds(2f);
 
         GameObject respawnObj = GameObject.Find("BallRespawn");
-        respawn = respawnObj != null ? respawnObj.transform : ball.transform;
+        // Without a marker in the scene, one is placed where the ball starts.
+        respawn = respawnObj != null ? respawnObj.transform : new GameObject("BallRespawn").transform;
+        if (respawnObj == null) respawn.position = ball.transform.position;
 
         ballRb = ball.GetComponent<Rigidbody>() ?? ball.AddComponent<Rigidbody>();
         ballRb.mass = 0.7f;

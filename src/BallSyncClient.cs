@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using System.Collections.Generic;
+using System.Linq;
 
 /// <summary>
 /// Client-side ball: interpolates host snapshots INTERP_DELAY behind local time and predicts local
@@ -95,8 +96,9 @@ public class BallSyncClient : MonoBehaviour
         float targetTime = Time.time - INTERP_DELAY;
 
         // Drop old snapshots but always keep at least 2 for interpolation
-        // ONLY drop if we have 3+ (so we always have at least 2 to interp between)
-        while (buffer.Count > 2 && buffer.Peek().receivedTime < targetTime)
+        // ONLY drop if we have 3+ (so we always have at least 2 to interp between), and only while
+        // the next one is no newer than targetTime, so the oldest two bracket it
+        while (buffer.Count > 2 && buffer.ElementAt(1).receivedTime <= targetTime)
             buffer.Dequeue();
 
         Vector3 newPos;
@@ -189,7 +191,8 @@ public class BallSyncClient : MonoBehaviour
         if (rb != null)
         {
             rb.AddForce(force, ForceMode.VelocityChange);
-            predictedVel = rb.velocity;
+            // The force reaches rb.velocity only at the next physics step, so it is added here.
+            predictedVel = rb.velocity + force;
             isPredicting = true;
             predictionAge = 0f;
         }

@@ -186,6 +186,14 @@ public class MatchTests
         Host.Send(7, "BRCRequestReset", "1");
         Near(Home, Host.Ball.transform.position);
         Assert.Equal(4, Host.Sent("BRCBallReset").Count);
+
+        // Without a respawn marker, the ball goes back above the spot where it started.
+        Load();
+        Object.Destroy(GameObject.Find("BallRespawn"));
+        Host.StartMatch();
+        Host.Ball.transform.position = Host.KillZone.transform.position;
+        Host.Enter(Host.KillZone);
+        Near(Host.PitchCenter + Vector3.up * 2.2f, Host.Ball.transform.position);
     }
 
     [Theory]

@@ -82,6 +82,7 @@ public class MultiplayerTests
         Assert.Equal(start, Deltas);
         Host.Ball.SendMessage("OnCollisionEnter", new Collision(new Vector3(0f, 0f, 10f), Host.Player));
         Assert.Equal(start + 1, Deltas);
+        Engine.Step(0.02f);
         Near(new Vector3(6f, 0f, 2f), rb.velocity);
 
         Engine.PressKey(KeyCode.B);
@@ -113,6 +114,10 @@ public class MultiplayerTests
         Vector3 far = near + new Vector3(0f, 0f, 20f);
         for (int i = 0; i < 60 && client.Desync < 8f; i++) Stream(far);
         Assert.True(client.Desync > 8f);
+        // The snap lands on the point rendered INTERP_DELAY back, between the last near and the
+        // first far snapshot, and the chase covers the rest.
+        Assert.InRange(Host.Ball.transform.position.z, near.z + 8f, far.z);
+        for (int i = 0; i < 30; i++) Stream(far);
         Near(far, Host.Ball.transform.position);
     }
 
@@ -120,22 +125,29 @@ public class MultiplayerTests
     public void ClientKickIsPredictedAndSentAndTheHostAppliesIt()
     {
         LoadAsClient();
+        BallNetCodec.Reset();
+        Host.SendBinary(3, "BRCBallDelta", BallNetCodec.EncodeDelta(new BallState { pos = Host.Ball.transform.position, rot = Quaternion.identity }));
         var hit = new Collision(new Vector3(4f, 0f, 0f), Host.Player);
         Host.Ball.SendMessage("OnCollisionEnter", hit);
         Host.Ball.SendMessage("OnCollisionEnter", hit);
         Assert.Equal(Floats(1f, 0f, 0f), Host.Sent("BRCKick").Single());
-        Near(new Vector3(1f, 0f, 0f), BRC_Football.ballRb.velocity);
+        // Until the host answers, the prediction holds the kicked ball near the kick's velocity
+        // against the host's snapshot of a still ball.
+        Engine.Run(0.1f, 0.02f);
+        Assert.InRange(BRC_Football.ballRb.velocity.x, 0.5f, 1.2f);
 
         Load();
         Host.StartMatch();
         int start = Deltas;
         Host.SendBinary(7, "BRCKick", Floats(2f, 1f, 0f));
-        Near(new Vector3(2f, 1f, 0f), BRC_Football.ballRb.velocity);
         Assert.Equal(start + 1, Deltas);
+        Engine.Step(0.02f);
+        Near(new Vector3(2f, 1f, 0f), BRC_Football.ballRb.velocity);
 
         Host.SendBinary(7, "BRCKick", new byte[8]);
         Host.SendBinary(7, "BRCKick", Floats(float.NaN, 0f, 0f));
         Host.SendBinary(7, "BRCKick", Floats(0f, float.PositiveInfinity, 0f));
+        Engine.Step(0.02f);
         Near(new Vector3(2f, 1f, 0f), BRC_Football.ballRb.velocity);
     }
 

@@ -35,6 +35,7 @@ namespace UnityEngine
                 fixedTime += Time.fixedDeltaTime;
                 Time.time = fixedTime;
                 Broadcast("FixedUpdate");
+                foreach (var go in objects.ToArray()) go.GetComponent<Rigidbody>()?.ApplyForces();
             }
             Time.time = frameTime;
             Broadcast("Update");

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's physics types. There is no simulation: a body moves only when
-// it is told to, and a contact is delivered by the host's side through GameObject.SendMessage.
+// it is told to, a force changes its velocity at the next physics step (after FixedUpdate), and a
+// contact is delivered by the host's side through GameObject.SendMessage.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -13,6 +14,7 @@ namespace UnityEngine
         public float mass = 1f;
         public Vector3 velocity;
         public Vector3 angularVelocity;
+        private Vector3 pendingVelocity;
         public bool isKinematic;
         public bool useGravity = true;
         public bool detectCollisions = true;
@@ -24,7 +26,13 @@ namespace UnityEngine
 
         public void AddForce(Vector3 force, ForceMode mode)
         {
-            velocity += mode == ForceMode.Impulse ? force / mass : force;
+            pendingVelocity += mode == ForceMode.Impulse ? force / mass : force;
+        }
+
+        internal void ApplyForces()
+        {
+            velocity += pendingVelocity;
+            pendingVelocity = Vector3.zero;
         }
 
         public void MovePosition(Vector3 p) { position = p; }
