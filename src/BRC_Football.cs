@@ -159,8 +159,12 @@ public class BRC_Football : BaseUnityPlugin
 
         GameObject respawnObj = GameObject.Find("BallRespawn");
         // Without a marker in the scene, one is placed where the ball starts.
-        respawn = respawnObj != null ? respawnObj.transform : new GameObject("BallRespawn").transform;
-        if (respawnObj == null) respawn.position = ball.transform.position;
+        if (respawnObj == null)
+        {
+            respawnObj = new GameObject("BallRespawn");
+            respawnObj.transform.position = ball.transform.position;
+        }
+        respawn = respawnObj.transform;
 
         ballRb = ball.GetComponent<Rigidbody>() ?? ball.AddComponent<Rigidbody>();
         ballRb.mass = 0.7f;
