@@ -127,7 +127,7 @@ public class BallSyncClient : MonoBehaviour
                 newPos = snapB.pos + snapB.vel * timeSinceB;
                 newRot = snapB.rot;
                 newVel = snapB.vel;
-                if (snapB.vel.y > KICK_COOLDOWN || snapB.pos.y > 1.0f)
+                if (snapB.vel.y > 0.1f || snapB.pos.y > 1.0f)
                     newPos += 0.5f * Physics.gravity * timeSinceB * timeSinceB;
             }
             else
@@ -147,7 +147,7 @@ public class BallSyncClient : MonoBehaviour
             newRot = snap.rot;
             newVel = snap.vel;
 
-            if (snap.vel.y > KICK_COOLDOWN || snap.pos.y > 1.0f)
+            if (snap.vel.y > 0.1f || snap.pos.y > 1.0f)
                 newPos += 0.5f * Physics.gravity * timeSinceSnap * timeSinceSnap;
         }
 
@@ -212,7 +212,7 @@ public class BallSyncClient : MonoBehaviour
         bool isPlayer = hitName.Contains("player") || hitName.Contains("character");
         if (!isPlayer) return;
         Debug.Log($"[BallSyncClient] Collision: {c.gameObject.name} vel={c.relativeVelocity.magnitude:F2}");
-        PredictAndSendKick(c.relativeVelocity, PREDICTION_BLEND_OUT);
+        PredictAndSendKick(c.relativeVelocity, 0.25f);
     }
 
     void OnTriggerEnter(Collider other)
@@ -228,7 +228,7 @@ public class BallSyncClient : MonoBehaviour
         Vector3 relativeVelocity = otherRb.velocity - rb.velocity;
         if (relativeVelocity.magnitude < 0.5f) return;
         Debug.Log($"[BallSyncClient] Ghost trigger: {other.gameObject.name} relVel={relativeVelocity.magnitude:F2}");
-        PredictAndSendKick(relativeVelocity, PREDICTION_BLEND_OUT);
+        PredictAndSendKick(relativeVelocity, 0.25f);
     }
 
     public void SendKick(Vector3 force)
