@@ -827,10 +827,10 @@ public class BRC_Football : BaseUnityPlugin
     {
         // The search starts from LocalId so the local player counts even if Players never holds
         // it.
-        ushort k = FootballNet.LocalId;
+        ushort lowest = FootballNet.LocalId;
         foreach (var id in FootballNet.Players)
-            if (id < k) k = id;
-        return k;
+            if (id < lowest) lowest = id;
+        return lowest;
     }
 
     // ===================================================================

@@ -23,24 +23,24 @@ public static class BallNetCodec
 
         if (s.pos != lastSent.pos)
         {
-            v(s.pos.x, 0);
-            v(s.pos.y, 1);
-            v(s.pos.z, 2);
+            Write(s.pos.x, 0);
+            Write(s.pos.y, 1);
+            Write(s.pos.z, 2);
         }
 
         if (s.rot != lastSent.rot)
         {
-            v(s.rot.x, 3);
-            v(s.rot.y, 4);
-            v(s.rot.z, 5);
-            v(s.rot.w, 6);
+            Write(s.rot.x, 3);
+            Write(s.rot.y, 4);
+            Write(s.rot.z, 5);
+            Write(s.rot.w, 6);
         }
 
         if (s.vel != lastSent.vel)
         {
-            v(s.vel.x, 7);
-            v(s.vel.y, 8);
-            v(s.vel.z, 9);
+            Write(s.vel.x, 7);
+            Write(s.vel.y, 8);
+            Write(s.vel.z, 9);
         }
 
         b[0] = (byte)mask;
@@ -48,7 +48,7 @@ public static class BallNetCodec
         lastSent = s;
         return b;
 
-        void v(float f, int bit)
+        void Write(float f, int bit)
         {
             mask |= (ushort)(1 << bit);
             Buffer.BlockCopy(BitConverter.GetBytes(f), 0, b, offset, 4);
@@ -71,20 +71,20 @@ public static class BallNetCodec
             return baseState;
 
         // Fields absent from the mask keep their value from baseState.
-        if ((mask & 0b00000001) != 0) baseState.pos.x = r();
-        if ((mask & 0b00000010) != 0) baseState.pos.y = r();
-        if ((mask & 0b00000100) != 0) baseState.pos.z = r();
-        if ((mask & 0b00001000) != 0) baseState.rot.x = r();
-        if ((mask & 0b00010000) != 0) baseState.rot.y = r();
-        if ((mask & 0b00100000) != 0) baseState.rot.z = r();
-        if ((mask & 0b01000000) != 0) baseState.rot.w = r();
-        if ((mask & 0b10000000) != 0) baseState.vel.x = r();
-        if ((mask & 0b100000000) != 0) baseState.vel.y = r();
-        if ((mask & 0b1000000000) != 0) baseState.vel.z = r();
+        if ((mask & 0b00000001) != 0) baseState.pos.x = Read();
+        if ((mask & 0b00000010) != 0) baseState.pos.y = Read();
+        if ((mask & 0b00000100) != 0) baseState.pos.z = Read();
+        if ((mask & 0b00001000) != 0) baseState.rot.x = Read();
+        if ((mask & 0b00010000) != 0) baseState.rot.y = Read();
+        if ((mask & 0b00100000) != 0) baseState.rot.z = Read();
+        if ((mask & 0b01000000) != 0) baseState.rot.w = Read();
+        if ((mask & 0b10000000) != 0) baseState.vel.x = Read();
+        if ((mask & 0b100000000) != 0) baseState.vel.y = Read();
+        if ((mask & 0b1000000000) != 0) baseState.vel.z = Read();
 
         return baseState;
 
-        float r()
+        float Read()
         {
             float f = BitConverter.ToSingle(data, offset);
             offset += 4;
